@@ -1,4 +1,3 @@
-using ComLight;
 using ModelDownloader.Tray;
 using System;
 using System.Diagnostics;

@@ -93,6 +93,34 @@ static class WinApi
     }
 
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    public static extern int RegisterWindowMessageW(string lpString);
+
+
+    [DllImport("user32.dll")]
+    static extern bool PostMessageW(nint hWnd, int msg, nint wParam, nint lParam);
+
+
+    /// <summary>
+    /// Post a message to every top-level window
+    /// </summary>
+    public static void broadcast(int msg)
+    {
+        // 0xFFFF = HWND_BROADCAST; the result is ignored, as a window that can't take it is skipped.
+        PostMessageW(0xFFFF, msg, 0, 0);
+    }
+
+
+    [DllImport("user32.dll")]
+    static extern nint LoadIconW(nint hInstance, nint lpIconName);
+
+
+    /// <summary>
+    /// The system's application icon, IDI_APPLICATION
+    /// </summary>
+    public static nint applicationIcon() => LoadIconW(0, 32512);
+
+
     /// <summary>
     /// Get the mouse cursor position
     /// </summary>
