@@ -32,11 +32,19 @@ public class LogWriterTests
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
         using (var writer = new LogWriter(folder))
-            Parallel.For(0, 200, i => Logger.info(writer, "line {0} {1}", i, new string('x', 500)));
+        {
+            // Dedicated threads, as the thread pool is busy with the other tests
+            Task.WaitAll(Enumerable.Range(0, 8).Select(t => Task.Factory.StartNew(() =>
+            {
+                for (int i = 0; i < 250; i++)
+                    Logger.info(writer, "line {0} {1}", t * 250 + i, new string('x', 5000));
+            }, TaskCreationOptions.LongRunning)).ToArray());
+        }
 
         string[] lines = File.ReadAllLines(Path.Combine(folder, "log.txt"));
-        Assert.Equal(200, lines.Length);
-        Assert.All(lines, l => Assert.Matches(@" Info: line \d+ x{500}$", l));
-        Assert.Equal(200, lines.Select(l => Regex.Match(l, @"line (\d+)").Groups[1].Value).Distinct().Count());
+        Assert.Equal(2000, lines.Length);
+        Assert.All(lines, l => Assert.Matches(@" Info: line \d+ x{5000}$", l));
+        Assert.Equal(2000, lines.Select(l => Regex.Match(l, @"line (\d+)").Groups[1].Value).Distinct().Count());
+        Directory.Delete(folder, true);
     }
 }
