@@ -42,7 +42,11 @@ static class TrayMessageHandler
         // SourceInitialized.
         var hwnd = new WindowInteropHelper(window).Handle;
         if (hwnd == IntPtr.Zero)
+        {
+            // Removed first, so a second subscribe before the handle exists leaves one handler.
+            window.SourceInitialized -= window_SourceInitialized;
             window.SourceInitialized += window_SourceInitialized;
+        }
         else
         {
             sub.sourceInitialised = true;

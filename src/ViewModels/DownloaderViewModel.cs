@@ -429,12 +429,13 @@ public sealed class DownloaderViewModel : PropertyChangedBase, iDownloaderEvents
             if (!modelsList.verifyLocal(item, localPath, progress: null))
             {
                 Logger.error(logWriter, "The newly downloaded model {0} failed the integrity check", item.source.id);
-                // A model that fails the check is not added to the saved list.
-                return;
+                // A model that fails the check is not added to the saved list, but the status below is still reset.
             }
-
-            saveModelsList();
-            Logger.info(logWriter, "The newly downloaded model {0} is now available", item.source.id);
+            else
+            {
+                saveModelsList();
+                Logger.info(logWriter, "The newly downloaded model {0} is now available", item.source.id);
+            }
 
             // Status drops to Idle only when no other download is pending.
             if (!anyPending)
@@ -469,7 +470,8 @@ public sealed class DownloaderViewModel : PropertyChangedBase, iDownloaderEvents
         updateStatus(anyPending ? eDownloaderStatus.Downloading : eDownloaderStatus.Idle);
         string t = item.source.ToString();
         string m = "Unable to start download of the model " + t + "\r\n" + why;
-        MessageBox.Show(window, m, "Unable to download", MessageBoxButton.OK, MessageBoxImage.Warning);
+        // The client may call from its own thread, and a box owned by the window must be shown on the UI thread.
+        dispatcher.BeginInvoke(() => MessageBox.Show(window, m, "Unable to download", MessageBoxButton.OK, MessageBoxImage.Warning));
     }
 
 

@@ -318,6 +318,8 @@ public sealed class TorrentDownloader : iDownloaderCallbacks
         {
             if (tcsShutdown != null)
                 tcsShutdown.TrySetResult(true);
+            // Cleared, so a shutdown of a later client starts its own.
+            tcsShutdown = null;
             if (client != null)
             {
                 client.Dispose();
