@@ -52,8 +52,7 @@ static class TrayMessageHandler
             sub.sourceInitialised = true;
             if (!sub.hooked)
             {
-                HwndSource fromHwnd = HwndSource.FromHwnd(hwnd);
-                fromHwnd.AddHook(messageHandler);
+                HwndSource.FromHwnd(hwnd).AddHook(messageHandler);
                 sub.hooked = true;
             }
 
@@ -85,8 +84,7 @@ static class TrayMessageHandler
 
             if (sub.hooked)
             {
-                HwndSource fromHwnd = HwndSource.FromHwnd(hwnd);
-                fromHwnd.RemoveHook(messageHandler);
+                HwndSource.FromHwnd(hwnd).RemoveHook(messageHandler);
                 sub.hooked = false;
             }
         }
@@ -109,8 +107,7 @@ static class TrayMessageHandler
         sub.sourceInitialised = true;
 
         var hwnd = new WindowInteropHelper(window).Handle;
-        HwndSource fromHwnd = HwndSource.FromHwnd(hwnd);
-        fromHwnd.AddHook(messageHandler);
+        HwndSource.FromHwnd(hwnd).AddHook(messageHandler);
         sub.hooked = true;
 
         sub.callback.sourceInitialised(hwnd);

@@ -245,9 +245,8 @@ public sealed class DownloaderViewModel : PropertyChangedBase, iDownloaderEvents
             // Shutdown runs on the thread pool and is capped at 2500 ms; after that the window
             // closes whether or not shutdownComplete has fired.
             Task shutdownTask = Task.Run(downloader.shutdown);
-            Task delayTask = Task.Delay(2500);
 
-            await Task.WhenAny(shutdownTask, delayTask);
+            await Task.WhenAny(shutdownTask, Task.Delay(2500));
             if (!shutdownTask.IsCompleted)
                 Logger.warning(logWriter, "Shutdown request timeout, quitting anyway");
         }
@@ -468,8 +467,7 @@ public sealed class DownloaderViewModel : PropertyChangedBase, iDownloaderEvents
     void iDownloaderEvents.unableToStart(ModelItem item, string why, bool anyPending)
     {
         updateStatus(anyPending ? eDownloaderStatus.Downloading : eDownloaderStatus.Idle);
-        string t = item.source.ToString();
-        string m = "Unable to start download of the model " + t + "\r\n" + why;
+        string m = "Unable to start download of the model " + item.source + "\r\n" + why;
         // The client may call from its own thread, and a box owned by the window must be shown on the UI thread.
         dispatcher.BeginInvoke(() => MessageBox.Show(window, m, "Unable to download", MessageBoxButton.OK, MessageBoxImage.Warning));
     }
@@ -480,8 +478,7 @@ public sealed class DownloaderViewModel : PropertyChangedBase, iDownloaderEvents
     /// </summary>
     internal bool confirmCancel(ModelItem item)
     {
-        string t = item.source.ToString();
-        string m = "Cancel download of the following model?\r\n" + t;
+        string m = "Cancel download of the following model?\r\n" + item.source;
 
         // Yes is the default button.
         return MessageBox.Show(window, m, "Confirm cancel", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes;
@@ -562,8 +559,7 @@ public sealed class DownloaderViewModel : PropertyChangedBase, iDownloaderEvents
         preferences = new();
         logWriter = new DisabledLogWriter();
 
-        Dispatcher d = Dispatcher.CurrentDispatcher;
-        modelsList = new(d, logWriter);
+        modelsList = new(Dispatcher.CurrentDispatcher, logWriter);
 
         ModelSource[] availableModels = Models.availableModels;
         models = new ModelItem[availableModels.Length];

@@ -197,13 +197,11 @@ public sealed class TorrentDownloader : iDownloaderCallbacks
             return 0;
         };
 
-        Task task = tcs.Task;
-
         // Disposed when the method exits, which is after the completion callback, so the torrent
         // stays valid for the whole resume.
         using var torrent = Models.torrent(mi.source);
         cli.resume(mi.clientItem, torrent, pfn);
-        await task;
+        await tcs.Task;
         // Keeps the callback reachable until it has fired, so the GC cannot collect it while
         // native code may still call it.
         GC.KeepAlive(pfn);
